@@ -1,0 +1,35 @@
+using System.Management;
+using System.Text.RegularExpressions;
+
+namespace IxnoRen.Services;
+
+/// <summary>
+/// A dongle counts as found when either port was detected, so one of them may still be null.
+/// </summary>
+public sealed class DonglePorts
+{
+    public string? CommandPort { get; init; }
+    public string? LogPort { get; init; }
+
+    public bool DongleFound =>
+        !string.IsNullOrWhiteSpace(CommandPort) ||
+        !string.IsNullOrWhiteSpace(LogPort);
+}
+
+public static class DonglePortDetector
+{
+    /// <summary>
+    /// The stick shows up with several USB interfaces; commands and log output use separate
+    /// numbered interfaces, each mapped to its own COM port.
+    /// </summary>
+    private const string UsbVidPid = "VID_2FE3&PID_0004";
+    private const string CommandInterface = "MI_02";
+    private const string LogInterface = "MI_00";
+
+    /// <summary>
+    /// Pulls the COM name out of a device caption such as "USB Serial Device (COM5)".
+    /// </summary>
+    private static readonly Regex ComPortRegex = new(
+        @"\((COM\d+)\)",
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
+}
