@@ -32,4 +32,61 @@ public static class DonglePortDetector
     private static readonly Regex ComPortRegex = new(
         @"\((COM\d+)\)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    /// <summary>
+    /// Asks WMI for the plug-and-play devices of the stick and maps their interfaces to COM
+    /// ports. Never throws: any WMI failure, as on systems without WMI, gives an empty result.
+    /// </summary>
+    public static DonglePorts Detect()
+    {
+        try
+        {
+            string? commandPort = null;
+            string? logPort = null;
+
+            using var searcher = new ManagementObjectSearcher(
+                "SELECT Caption, PNPDeviceID FROM Win32_PnPEntity WHERE Caption LIKE '%(COM%'");
+
+            foreach (var device in searcher.Get())
+            {
+                using (device)
+                {
+                    var deviceId = device["PNPDeviceID"] as string ?? string.Empty;
+
+                    if (!deviceId.Contains(UsbVidPid, StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
+
+                    var match = ComPortRegex.Match(device["Caption"] as string ?? string.Empty);
+
+                    if (!match.Success)
+                    {
+                        continue;
+                    }
+
+                    var portName = match.Groups[1].Value.ToUpperInvariant();
+
+                    if (deviceId.Contains(CommandInterface, StringComparison.OrdinalIgnoreCase))
+                    {
+                        commandPort ??= portName;
+                    }
+                    else if (deviceId.Contains(LogInterface, StringComparison.OrdinalIgnoreCase))
+                    {
+                        logPort ??= portName;
+                    }
+                }
+            }
+
+            return new DonglePorts
+            {
+                CommandPort = commandPort,
+                LogPort = logPort
+            };
+        }
+        catch
+        {
+            return new DonglePorts();
+        }
+    }
 }
