@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Ports;
@@ -63,6 +64,77 @@ namespace IxnoRen
         private bool _isShuttingDown;
         private bool _resumeRecoveryInProgress;
         private bool _donglePresenceCheckInProgress;
+        private readonly SerialCommandService _commandPort = new();
+        private readonly AppSettingsService _settingsService = new();
+        private AppSettings _settings;
+        private List<Lamp> _lamps = new();
+        private readonly HierarchyState _hierarchyState = new();
+        private readonly List<LampGroup> _demoGroups = new();
+        private readonly Dictionary<string, int> _demoBrightness = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, LampProfile> _demoProfiles = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, string> _knownOperatingModes = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, int?> _knownBrightness = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, int> _knownActiveProfiles = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, string> _detectedLampTypes = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, int> _detectedLampPowerWatts = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// Normalized addresses of the connected group; the order gives the dongle's multi slot
+        /// numbers, starting at 1.
+        /// </summary>
+        private readonly List<string> _multiConnectedLampAddresses = new();
+        private readonly HashSet<string> _expandedHierarchyKeys = new(StringComparer.OrdinalIgnoreCase);
+        private string? _lastHierarchySignature;
+        private string? _busyMessage;
+        private DonglePorts _detectedDonglePorts = new();
+        private double _electricityPricePerKwh = 0.35;
+        private string _electricityCurrencyCode = "EUR";
+
+        public MainWindow()
+        {
+            // Loaded before the view is built, since handlers raised while it is built may read
+            // the groups.
+            _settings = _settingsService.Load();
+
+            InitializeComponent();
+
+            // A short pause after the last slider or text change, so dragging the slider sends
+            // one brightness command instead of dozens.
+            _brightnessAutoSendTimer = new DispatcherTimer
+            {
+                Interval = TimeSpan.FromMilliseconds(300)
+            };
+            _brightnessAutoSendTimer.Tick += BrightnessAutoSendTimer_Tick;
+
+            _dongleMonitorTimer = new DispatcherTimer
+            {
+                Interval = TimeSpan.FromSeconds(3)
+            };
+            _dongleMonitorTimer.Tick += DongleMonitorTimer_Tick;
+
+            Loaded += MainWindow_Loaded;
+            Closing += MainWindow_Closing;
+        }
+
+        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            LoadEnergySettings();
+            RefreshGroupList();
+            RefreshLampList();
+            RefreshPortList(autoScan: true);
+            UpdateDongleUiState();
+            _dongleMonitorTimer.Start();
+        }
+
+        private void MainWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
+        {
+            // Set first, so a scan still running stops at its next step instead of loading lamps
+            // into a closing window.
+            _isShuttingDown = true;
+            _dongleMonitorTimer.Stop();
+            _brightnessAutoSendTimer.Stop();
+            _hierarchyRefreshTimer?.Stop();
+            _commandPort.Close();
+        }
 
         private void AboutMenuItem_Click(object sender, RoutedEventArgs e)
         {
@@ -367,7 +439,7 @@ namespace IxnoRen
 
                 RefreshLampList();
                 RefreshGroupList(null);
-                RefreshHierarchyTree(preserveExpansion: true);
+                RefreshHierarchyTree(force: true);
 
                 // The handler is detached while the selections are cleared, so that clearing them
                 // cannot start an automatic connection or overwrite the details text set below.
