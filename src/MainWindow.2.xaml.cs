@@ -125,7 +125,7 @@ public partial class MainWindow
             // The UI is refreshed in finally so tree, details and controls reflect the final state
             // whether the connect succeeded or failed.
             EndBusy();
-            RefreshHierarchyTree(forceRebuild: true);
+            RefreshHierarchyTree(force: true);
             UpdateLampDetails();
             UpdateLampControlState();
             UpdateStatusDisplay();
@@ -185,7 +185,7 @@ public partial class MainWindow
             _multiConnectedGroupName = group.Name;
 
             AppendOutput($"DEMO GRUPPE VERBUNDEN: {group.Name} – {demoAddresses.Count} Lampen.");
-            RefreshHierarchyTree(forceRebuild: true);
+            RefreshHierarchyTree(force: true);
             UpdateDemoWindow();
             UpdateLampDetails();
             UpdateLampControlState();
@@ -337,7 +337,7 @@ public partial class MainWindow
         finally
         {
             EndBusy();
-            RefreshHierarchyTree(forceRebuild: true);
+            RefreshHierarchyTree(force: true);
             UpdateLampDetails();
             UpdateLampControlState();
             UpdateStatusDisplay();
@@ -500,7 +500,7 @@ public partial class MainWindow
             }
 
             AppendOutput($"DEMO GRUPPENHELLIGKEIT: {_multiConnectedGroupName} – {_multiConnectedLampAddresses.Count} Lampen auf {brightness} % gesetzt.");
-            RefreshHierarchyTree(forceRebuild: true);
+            RefreshHierarchyTree(force: true);
             UpdateDemoWindow();
             await Task.Delay(80);
             return true;
@@ -528,7 +528,7 @@ public partial class MainWindow
         }
 
         AppendOutput($"GRUPPENHELLIGKEIT: {_multiConnectedGroupName} – {_multiConnectedLampAddresses.Count} Lampen auf {brightness} % gesetzt.");
-        RefreshHierarchyTree(forceRebuild: true);
+        RefreshHierarchyTree(force: true);
         return true;
     }
 
@@ -552,7 +552,7 @@ public partial class MainWindow
             }
 
             AppendOutput($"DEMO GRUPPENMODUS: {_multiConnectedGroupName} – {_multiConnectedLampAddresses.Count} Lampen auf Automatik gesetzt.");
-            RefreshHierarchyTree(forceRebuild: true);
+            RefreshHierarchyTree(force: true);
             UpdateDemoWindow();
             await Task.Delay(80);
             return true;
@@ -579,7 +579,7 @@ public partial class MainWindow
         }
 
         AppendOutput($"GRUPPENMODUS: {_multiConnectedGroupName} – {_multiConnectedLampAddresses.Count} Lampen auf Automatik gesetzt.");
-        RefreshHierarchyTree(forceRebuild: true);
+        RefreshHierarchyTree(force: true);
         return true;
     }
 
@@ -604,7 +604,7 @@ public partial class MainWindow
 
         ApplyMultiStatusFromResponse(response);
 
-        RefreshHierarchyTree(forceRebuild: true);
+        RefreshHierarchyTree(force: true);
 
         // The output is sorted by display name, ignoring case, so the log order stays stable
         // whatever order the dongle replied in.
@@ -656,7 +656,7 @@ public partial class MainWindow
         finally
         {
             EndBusy();
-            RefreshHierarchyTree(forceRebuild: true);
+            RefreshHierarchyTree(force: true);
             UpdateLampDetails();
             UpdateLampControlState();
             UpdateStatusDisplay();
@@ -685,7 +685,7 @@ public partial class MainWindow
     {
         LoadHierarchyState();
         EnsureHierarchyState();
-        RefreshHierarchyTree(forceRebuild: true);
+        RefreshHierarchyTree(force: true);
 
         // The timer is created only once, because Loaded can fire again when the tree view is
         // reloaded. It refreshes the tree every 500 ms without forcing a rebuild.

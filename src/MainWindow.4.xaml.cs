@@ -79,7 +79,7 @@ END
             LampListBox.SelectedIndex = 0;
 
         // Rebuilt after the list selection so the tree can keep the current selection.
-        RefreshHierarchyTree(preserveSelection: true);
+        RefreshHierarchyTree(force: true);
 
         UpdateDemoWindow();
     }
@@ -623,7 +623,7 @@ END
             finally
             {
                 EndBusy();
-                RefreshHierarchyTree(preserveSelection: true);
+                RefreshHierarchyTree(force: true);
                 UpdateLampDetails();
                 UpdateLampControlState();
                 UpdateStatusDisplay();
@@ -997,7 +997,7 @@ END
             finally
             {
                 EndBusy();
-                RefreshHierarchyTree(preserveSelection: true);
+                RefreshHierarchyTree(force: true);
 
                 UpdateOperatingModeDisplay();
                 UpdateLampControlState();

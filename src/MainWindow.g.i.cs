@@ -221,7 +221,7 @@ namespace IxnoRen {
                 }
                 finally {
                     EndBusy();
-                    RefreshHierarchyTree(preserveSelection: true);
+                    RefreshHierarchyTree(force: true);
                     UpdateLampDetails();
                     UpdateLampControlState();
                     UpdateStatusDisplay();
@@ -430,7 +430,7 @@ namespace IxnoRen {
                     UpdateOperatingModeDisplay();
 
                     if (modeChanged) {
-                        RefreshHierarchyTree(preserveSelection: true);
+                        RefreshHierarchyTree(force: true);
                     }
 
                     return;
@@ -466,7 +466,7 @@ namespace IxnoRen {
                 UpdateOperatingModeDisplay();
 
                 if (singleModeChanged) {
-                    RefreshHierarchyTree(preserveSelection: true);
+                    RefreshHierarchyTree(force: true);
                 }
             }
             catch (Exception ex) {
