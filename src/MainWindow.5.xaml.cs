@@ -333,6 +333,9 @@ namespace IxnoRen
                 // list is the same instance after sorting.
                 ProfileDataGrid.ItemsSource = null;
                 ProfileDataGrid.ItemsSource = _currentProfile.Points;
+                // The rows and their brightness sliders are built here, while the flag is still
+                // raised; built later, each slider's first value would count as an edit.
+                ProfileDataGrid.UpdateLayout();
 
                 if (selectedPoint is not null)
                 {

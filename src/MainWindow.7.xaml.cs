@@ -206,12 +206,12 @@ public partial class MainWindow : Window
 
             if (!_manualDongleDisconnect && !string.IsNullOrWhiteSpace(_detectedDonglePorts.CommandPort))
             {
-                RefreshPortList(autoScan: false);
-                await ConnectDetectedDongleAsync();
+                // Lists the new port and connects the dongle, as at the start.
+                RefreshPortList(autoScan: true);
                 return;
             }
 
-            UpdateDongleStatusIndicator();
+            UpdateStatusDisplay();
         }
         catch (Exception ex)
         {
@@ -482,7 +482,7 @@ public partial class MainWindow : Window
 
         LampConnectButton.IsEnabled = ready && lampSelected;
         LampDisconnectButton.IsEnabled = ready && lampConnected;
-        StatusButton.IsEnabled = ready && (lampConnected || groupTarget);
+        StatusButton.IsEnabled = ready && (singleTarget || groupTarget || (_demoMode && lampConnected));
         SaveLampAliasButton.IsEnabled = !_isBusy && lampSelected;
 
         CreateGroupButton.IsEnabled = !_isBusy;
@@ -947,9 +947,13 @@ public partial class MainWindow : Window
         LoadHierarchyState();
         EnsureHierarchyState();
 
-        // The demo nodes are dropped first, so the rebuild selects the remembered node instead
+        // The demo node is deselected first, so the rebuild selects the remembered node instead
         // of the demo one.
-        HierarchyTreeView.Items.Clear();
+        if (HierarchyTreeView.SelectedItem is TreeViewItem demoItem)
+        {
+            demoItem.IsSelected = false;
+        }
+
         _selectedHierarchyKey = _preDemoSelectedHierarchyKey;
 
         RefreshLampList();
