@@ -232,43 +232,27 @@ public partial class MainWindow : Window
     /// <summary>
     /// Sends a command with the busy display; failures are logged and shown, and give null.
     /// </summary>
-    private async Task<string?> ExecuteCommand(string command, string progressMessage, int duration)
+    private Task<string?> ExecuteCommand(string command, string progressMessage, int duration)
     {
-        if (!_commandPort.IsOpen)
-        {
-            AppendOutput($"Der Command-Port ist nicht geöffnet – {command} wurde nicht gesendet.");
-            return null;
-        }
-
-        BeginBusy(progressMessage);
-
-        try
-        {
-            AppendOutput("> " + command);
-            var response = await _commandPort.SendCommandAsync(command, timeoutMs: duration);
-            AppendCommandResponse(response);
-            return response;
-        }
-        catch (Exception ex)
-        {
-            AppendOutput($"FEHLER bei {command}: {ex.Message}");
-            MessageBox.Show(ex.Message, "IxnoRen", MessageBoxButton.OK, MessageBoxImage.Error);
-            return null;
-        }
-        finally
-        {
-            EndBusy();
-        }
+        return ExecuteWithBusyAsync(command, progressMessage, () => SendCommandRawAsync(command, duration));
     }
 
     /// <summary>
     /// As ExecuteCommand, but the reply is complete as soon as it meets the condition.
     /// </summary>
-    private async Task<string?> ExecuteCommandUntil(
+    private Task<string?> ExecuteCommandUntil(
         string command,
         Func<string, bool> condition,
         int timeoutMilliseconds,
         string progressMessage)
+    {
+        return ExecuteWithBusyAsync(
+            command,
+            progressMessage,
+            () => SendCommandUntilRawAsync(command, condition, timeoutMilliseconds));
+    }
+
+    private async Task<string?> ExecuteWithBusyAsync(string command, string progressMessage, Func<Task<string>> send)
     {
         if (!_commandPort.IsOpen)
         {
@@ -280,10 +264,7 @@ public partial class MainWindow : Window
 
         try
         {
-            AppendOutput("> " + command);
-            var response = await _commandPort.SendCommandUntilAsync(command, condition, timeoutMilliseconds);
-            AppendCommandResponse(response);
-            return response;
+            return await send();
         }
         catch (Exception ex)
         {
@@ -664,11 +645,6 @@ public partial class MainWindow : Window
         }
     }
 
-    private static string GetPcTimeText()
-    {
-        return DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
-    }
-
     /// <summary>
     /// Sets the connected lamp's clock to the PC's local time; a failure is only logged.
     /// </summary>
@@ -679,19 +655,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        try
-        {
-            var time = GetPcTimeText();
-            var response = await SendCommandRawAsync($"TIME SET {time}", timeoutMilliseconds: 3000);
-
-            AppendOutput(ContainsExactLine(response, "OK TIME_SET") && !ContainsLineStartingWith(response, "ERR")
-                ? $"UHRZEIT: {lamp.DisplayName} auf {time} gestellt."
-                : $"UHRZEIT WARNUNG: {lamp.DisplayName} hat TIME SET nicht bestätigt.");
-        }
-        catch (Exception ex)
-        {
-            AppendOutput("UHRZEIT FEHLER: " + ex.Message);
-        }
+        await SetLampClockAsync("TIME SET", "OK TIME_SET", lamp.DisplayName);
     }
 
     /// <summary>
@@ -707,14 +671,23 @@ public partial class MainWindow : Window
             return;
         }
 
+        await SetLampClockAsync("MULTI TIME SET", "OK MULTI_TIME_SET", "Gruppe " + group.Name);
+    }
+
+    /// <summary>
+    /// Sends the PC's local time as "HH:mm:ss" after the command; runs inside busy sections, so the
+    /// raw sender is used, and a failure is only logged.
+    /// </summary>
+    private async Task SetLampClockAsync(string command, string confirmation, string targetName)
+    {
         try
         {
-            var time = GetPcTimeText();
-            var response = await SendCommandRawAsync($"MULTI TIME SET {time}", timeoutMilliseconds: 5000);
+            var time = DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
+            var response = await SendCommandRawAsync($"{command} {time}", timeoutMilliseconds: 5000);
 
-            AppendOutput(ContainsExactLine(response, "OK MULTI_TIME_SET") && !ContainsLineStartingWith(response, "ERR")
-                ? $"UHRZEIT: Gruppe {group.Name} auf {time} gestellt."
-                : $"UHRZEIT WARNUNG: Gruppe {group.Name} hat MULTI TIME SET nicht bestätigt.");
+            AppendOutput(ContainsExactLine(response, confirmation) && !ContainsLineStartingWith(response, "ERR")
+                ? $"UHRZEIT: {targetName} auf {time} gestellt."
+                : $"UHRZEIT WARNUNG: {targetName} hat {command} nicht bestätigt.");
         }
         catch (Exception ex)
         {
@@ -939,13 +912,7 @@ public partial class MainWindow : Window
 
         // Demo groups may have added rooms and reference lamps in memory; the file holds the real
         // ones.
-        _hierarchyState.Rooms.Clear();
-        _hierarchyState.GroupRooms.Clear();
-        _hierarchyState.MasterLampAddresses.Clear();
-        _hierarchyState.LastConnectionKind = null;
-        _hierarchyState.LastConnectionValue = null;
-        LoadHierarchyState();
-        EnsureHierarchyState();
+        ReloadHierarchyStateFromDisk();
 
         // The demo node is deselected first, so the rebuild selects the remembered node instead
         // of the demo one.

@@ -507,15 +507,7 @@ namespace IxnoRen
         {
             _settings = _settingsService.Load();
 
-            // The hierarchy is emptied before loading so that rooms, groups and reference lamps
-            // from the previous setup do not survive alongside the imported ones.
-            _hierarchyState.Rooms.Clear();
-            _hierarchyState.GroupRooms.Clear();
-            _hierarchyState.MasterLampAddresses.Clear();
-            _hierarchyState.LastConnectionKind = null;
-            _hierarchyState.LastConnectionValue = null;
-            LoadHierarchyState();
-            EnsureHierarchyState();
+            ReloadHierarchyStateFromDisk();
 
             LoadEnergySettings();
 
@@ -535,6 +527,19 @@ namespace IxnoRen
             UpdateLampDetails();
             UpdateLampControlState();
             UpdateStatusDisplay();
+        }
+
+        private void ReloadHierarchyStateFromDisk()
+        {
+            // The hierarchy is emptied before loading so that rooms, groups and reference lamps
+            // from the previous setup do not survive alongside the imported ones.
+            _hierarchyState.Rooms.Clear();
+            _hierarchyState.GroupRooms.Clear();
+            _hierarchyState.MasterLampAddresses.Clear();
+            _hierarchyState.LastConnectionKind = null;
+            _hierarchyState.LastConnectionValue = null;
+            LoadHierarchyState();
+            EnsureHierarchyState();
         }
 
         /// <summary>
