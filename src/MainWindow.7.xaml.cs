@@ -849,10 +849,7 @@ public partial class MainWindow : Window
         // Nothing is sent to the dongle in demo mode, so the real lamps and links are only
         // forgotten here.
         _lamps = new List<Lamp>();
-        _connectedLampAddress = null;
-        _connectedLampName = null;
-        _multiConnectedLampAddresses.Clear();
-        _multiConnectedGroupName = null;
+        ClearConnectedLamp();
         _demoGroups.Clear();
 
         OpenDemoWindow();
@@ -875,10 +872,7 @@ public partial class MainWindow : Window
         _demoWindow = null;
 
         _lamps = new List<Lamp>();
-        _connectedLampAddress = null;
-        _connectedLampName = null;
-        _multiConnectedLampAddresses.Clear();
-        _multiConnectedGroupName = null;
+        ClearConnectedLamp();
         _demoGroups.Clear();
         _demoBrightness.Clear();
         _demoProfiles.Clear();
