@@ -454,8 +454,8 @@ public partial class MainWindow : Window
     private void UpdateLampControlState()
     {
         var ready = !_isBusy && (_demoMode || _commandPort.IsOpen);
-        var lampSelected = LampListBox.SelectedItem is Lamp;
         var selectedLamp = LampListBox.SelectedItem as Lamp;
+        var lampSelected = selectedLamp is not null;
         var groupSelected = GroupComboBox.SelectedItem is LampGroup;
         var lampConnected = !string.IsNullOrWhiteSpace(_connectedLampAddress);
         var singleTarget = IsSelectedConnectedSingleLampTarget();
