@@ -80,6 +80,7 @@ namespace IxnoRen
         private void RefreshState()
         {
             ConnectButton.Content = _mainWindow.DiagnosticConnectButtonText;
+            DemoModeButton.Content = _mainWindow.DiagnosticDemoButtonText;
             StatusTextBlock.Text = _mainWindow.DiagnosticDongleStatusText;
 
             if (_mainWindow.DiagnosticDemoModeActive)
@@ -148,6 +149,12 @@ namespace IxnoRen
             // picked here.
             _mainWindow.DiagnosticSelectPort(PortComboBox.SelectedItem as string);
             _mainWindow.DiagnosticToggleDongle();
+        }
+
+        private void DemoMode_Click(object? sender, RoutedEventArgs e)
+        {
+            _mainWindow.DiagnosticToggleDemoMode();
+            RefreshState();
         }
 
         private void Help_Click(object? sender, RoutedEventArgs e)
