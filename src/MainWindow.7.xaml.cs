@@ -37,11 +37,12 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The per-lamp line of a MULTI STATUS reply, for example
-    /// "MULTI_STATUS SLOT=1 ADDR=DA:00:00:00:00:01 MODE=TIMER BRIGHTNESS=20 PROFILE=2"; an unknown
-    /// brightness comes as "-".
+    /// "MULTI_STATUS SLOT=1 ADDR=DA:00:00:00:00:01 MODE=TIMER BRIGHTNESS=20 PROFILE=2"; the
+    /// brightness may be any value ("-" or "?" when unknown, or out of range), which
+    /// ApplyMultiStatusFromResponse stores as unknown or clamps.
     /// </summary>
     private static readonly Regex MultiStatusRegex = new(
-        @"^MULTI_STATUS\s+SLOT=(?<slot>\d+)\s+ADDR=(?<addr>[0-9A-Fa-f:]{17})\s+MODE=(?<mode>\S+)\s+BRIGHTNESS=(?<brightness>-|\d+)\s+PROFILE=(?<profile>\S+)",
+        @"^MULTI_STATUS\s+SLOT=(?<slot>\d+)\s+ADDR=(?<addr>[0-9A-Fa-f:]{17})\s+MODE=(?<mode>\S+)\s+BRIGHTNESS=(?<brightness>\S+)\s+PROFILE=(?<profile>\S+)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
@@ -463,7 +464,9 @@ public partial class MainWindow : Window
 
         LampConnectButton.IsEnabled = ready && lampSelected;
         LampDisconnectButton.IsEnabled = ready && lampConnected;
-        StatusButton.IsEnabled = ready && (singleTarget || groupTarget || (_demoMode && lampConnected));
+        // In demo mode Status reports the connected virtual lamp only.
+        StatusButton.IsEnabled = ready && (_demoMode ? lampConnected : singleTarget || groupTarget);
+        ScanButton.IsEnabled = ready;
         SaveLampAliasButton.IsEnabled = !_isBusy && lampSelected;
 
         CreateGroupButton.IsEnabled = !_isBusy;
