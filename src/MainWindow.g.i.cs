@@ -546,6 +546,26 @@ namespace IxnoRen {
             string old = group.Name;
             group.Name = newName;
 
+            // The tree state, the last connection and a connected group hold the group by its name.
+            if (_hierarchyState.GroupRooms.Remove(old, out string? room)) {
+                _hierarchyState.GroupRooms[newName] = room;
+            }
+
+            if (_hierarchyState.MasterLampAddresses.Remove(old, out string? masterAddress)) {
+                _hierarchyState.MasterLampAddresses[newName] = masterAddress;
+            }
+
+            if (string.Equals(_hierarchyState.LastConnectionKind, LastConnectionGroup, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(_hierarchyState.LastConnectionValue, old, StringComparison.OrdinalIgnoreCase)) {
+                _hierarchyState.LastConnectionValue = newName;
+            }
+
+            if (string.Equals(_multiConnectedGroupName, old, StringComparison.OrdinalIgnoreCase)) {
+                _multiConnectedGroupName = newName;
+            }
+
+            SaveHierarchyState();
+
             if (!_demoMode) {
                 SaveSettings();
             }
