@@ -735,6 +735,7 @@ namespace IxnoRen {
 
             _profileDirty = false;
             ProfileStateTextBlock.Text = "Zeitplan – neu, 0 Punkte";
+            UpdateProfileEnergyEstimate();
 
             AppendOutput("Neuer Zeitplan angelegt.");
             UpdateLampControlState();

@@ -440,6 +440,8 @@ namespace IxnoRen
                 RefreshLampList();
                 RefreshGroupList(null);
                 RefreshHierarchyTree(force: true);
+                RefreshProfileGrid();
+                ProfileStateTextBlock.Text = "Kein Zeitplan geladen";
 
                 // The handler is detached while the selections are cleared, so that clearing them
                 // cannot start an automatic connection or overwrite the details text set below.

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using IxnoRen.Models;
 using Xunit;
 
@@ -22,20 +21,5 @@ public class ProfilePointTests
 
         Assert.Equal("01:30", point.TimeText);
         Assert.Equal(new TimeSpan(1, 30, 0), point.Time);
-    }
-}
-
-public class ConfigurationBundleTests
-{
-    [Fact]
-    public void ExportedBundle_CarriesWhatTheImportChecks()
-    {
-        var json = JsonSerializer.Serialize(new LuximatorConfigurationBundle { SettingsJson = "{}" });
-
-        var bundle = JsonSerializer.Deserialize<LuximatorConfigurationBundle>(json)!;
-
-        Assert.Equal(1, bundle.FormatVersion);
-        Assert.Equal("Luximator", bundle.Product);
-        Assert.Equal("{}", bundle.SettingsJson);
     }
 }

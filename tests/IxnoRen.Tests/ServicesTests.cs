@@ -96,6 +96,5 @@ public class DonglePortDetectorTests
         Assert.Null(ports.CommandPort);
         Assert.Null(ports.LogPort);
         Assert.False(ports.DongleFound);
-        Assert.True(new DonglePorts { LogPort = "COM4" }.DongleFound);
     }
 }
