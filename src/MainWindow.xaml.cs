@@ -423,7 +423,7 @@ namespace IxnoRen
                 // These are the same defaults a fresh install would use: 0.35 per kWh in EUR.
                 _electricityPricePerKwh = 0.35;
                 _electricityCurrencyCode = "EUR";
-                SaveEnergySettings();
+                var energySettingsSaved = SaveEnergySettings();
 
                 _lamps.Clear();
                 _detectedLampTypes.Clear();
@@ -460,18 +460,23 @@ namespace IxnoRen
                 HierarchyGroupLimitTextBlock.Visibility = Visibility.Collapsed;
 
                 // Reloading from the file that was just saved syncs the price and currency
-                // controls with the reset values.
+                // controls with the reset values. If the save failed, the old price comes back
+                // from the file and the reset is reported as incomplete below.
                 LoadEnergySettings();
                 UpdateLampDetails();
                 UpdateLampControlState();
                 UpdateStatusDisplay();
 
-                AppendOutput("KONFIG RESET: Luximator-Konfiguration wurde vollständig zurückgesetzt.");
+                AppendOutput(energySettingsSaved
+                    ? "KONFIG RESET: Luximator-Konfiguration wurde vollständig zurückgesetzt."
+                    : "KONFIG RESET: Luximator-Konfiguration wurde zurückgesetzt, der Strompreis nicht.");
                 MessageBox.Show(
-                    "Luximator wurde auf eine leere Konfiguration zurückgesetzt.",
+                    energySettingsSaved
+                        ? "Luximator wurde auf eine leere Konfiguration zurückgesetzt."
+                        : "Luximator wurde zurückgesetzt, der Strompreis konnte aber nicht gespeichert werden.",
                     "Konfiguration zurücksetzen",
                     MessageBoxButton.OK,
-                    MessageBoxImage.Information);
+                    energySettingsSaved ? MessageBoxImage.Information : MessageBoxImage.Warning);
             }
             finally
             {
@@ -545,10 +550,10 @@ namespace IxnoRen
         }
 
         /// <summary>
-        /// A failure here is only logged, never thrown, so a read-only settings location cannot
-        /// break the settings dialog or the reset.
+        /// A failure here is only logged and returned as false, never thrown, so a read-only
+        /// settings location cannot break the settings dialog or the reset.
         /// </summary>
-        private void SaveEnergySettings()
+        private bool SaveEnergySettings()
         {
             try
             {
@@ -560,10 +565,12 @@ namespace IxnoRen
                 var path = GetEnergySettingsFilePath();
                 var options = new JsonSerializerOptions { WriteIndented = true };
                 File.WriteAllText(path, JsonSerializer.Serialize(settings, options));
+                return true;
             }
             catch (Exception ex)
             {
                 AppendOutput("Strompreis konnte nicht gespeichert werden: " + ex.Message);
+                return false;
             }
         }
 
