@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         var parts = new List<string>
         {
             _demoMode ? "DEMO" : "REAL",
-            string.Join("|", _hierarchyState.Rooms.OrderBy(r => r)),
+            string.Join("|", _hierarchyState.Rooms),
             "CONNECTED:" + NormalizeAddress(_connectedLampAddress ?? string.Empty),
             "MULTI_CONNECTED:" + string.Join(",", _multiConnectedLampAddresses.OrderBy(a => a, StringComparer.OrdinalIgnoreCase))
         };
