@@ -546,9 +546,7 @@ public partial class MainWindow
                 var normalized = NormalizeAddress(address);
                 _knownOperatingModes[normalized] = "Timer";
                 _knownBrightness[normalized] = null;
-                // In demo mode the profile is always recorded as 2, whatever profileId was passed
-                // in.
-                _knownActiveProfiles[normalized] = 2;
+                _knownActiveProfiles[normalized] = profileId;
             }
 
             AppendOutput($"DEMO GRUPPENMODUS: {_multiConnectedGroupName} – {_multiConnectedLampAddresses.Count} Lampen auf Automatik gesetzt.");
