@@ -2,17 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using IxnoRen.Models;
 using IxnoRen.Protocol;
 
 namespace IxnoRen {
-    
-    
-    /// <summary>
-    /// MainWindow
-    /// </summary>
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
-        private async System.Threading.Tasks.Task<bool> EnsureMultiTimerProfilesAvailableAsync(int profileId) {
+    public partial class MainWindow {
+        private async Task<bool> EnsureMultiTimerProfilesAvailableAsync(int profileId) {
             if (_multiConnectedLampAddresses.Count == 0) {
                 return false;
             }
@@ -106,7 +102,7 @@ namespace IxnoRen {
             return false;
         }
         
-        private async void ManualMode_Click(object sender, System.Windows.RoutedEventArgs e) {
+        private async void ManualMode_Click(object sender, RoutedEventArgs e) {
 
             if (!IsSelectedConnectedSingleLampTarget()) {
                 return;
@@ -115,7 +111,7 @@ namespace IxnoRen {
             await SetConnectedLampOperatingModeAsync(timerEnabled: false);
         }
         
-        private async System.Threading.Tasks.Task SetConnectedLampOperatingModeAsync(bool timerEnabled) {
+        private async Task SetConnectedLampOperatingModeAsync(bool timerEnabled) {
 
             if (string.IsNullOrWhiteSpace(_connectedLampAddress)) {
                 return;
@@ -178,7 +174,7 @@ namespace IxnoRen {
             }
         }
         
-        private async void SendBrightness_Click(object sender, System.Windows.RoutedEventArgs e) {
+        private async void SendBrightness_Click(object sender, RoutedEventArgs e) {
             bool multiGroupTarget =
                 (_demoMode || _commandPort.IsOpen) &&
                 IsSelectedConnectedMultiGroupTarget();
@@ -246,7 +242,7 @@ namespace IxnoRen {
                 duration: 4000);
         }
         
-        private void BrightnessSlider_ValueChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e) {
+        private void BrightnessSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
             if (_updatingBrightnessControls || BrightnessTextBox == null) {
                 return;
             }
@@ -263,7 +259,7 @@ namespace IxnoRen {
             ScheduleBrightnessAutoSend();
         }
         
-        private void BrightnessTextBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) {
+        private void BrightnessTextBox_TextChanged(object sender, TextChangedEventArgs e) {
             if (_updatingBrightnessControls) {
                 return;
             }
@@ -334,7 +330,7 @@ namespace IxnoRen {
             await FlushPendingBrightnessAsync();
         }
         
-        private async System.Threading.Tasks.Task FlushPendingBrightnessAsync() {
+        private async Task FlushPendingBrightnessAsync() {
             if (_brightnessSendInProgress) {
                 return;
             }
@@ -354,7 +350,7 @@ namespace IxnoRen {
             }
         }
         
-        private async System.Threading.Tasks.Task SendBrightnessWithoutBusyAsync(int brightness) {
+        private async Task SendBrightnessWithoutBusyAsync(int brightness) {
             bool multiGroupTarget =
                 (_demoMode || _commandPort.IsOpen) &&
                 IsSelectedConnectedMultiGroupTarget();
@@ -474,7 +470,7 @@ namespace IxnoRen {
             }
         }
         
-        private void SaveLampAlias_Click(object sender, System.Windows.RoutedEventArgs e) {
+        private void SaveLampAlias_Click(object sender, RoutedEventArgs e) {
             if (LampListBox.SelectedItem is not Lamp lamp) {
                 return;
             }
@@ -499,7 +495,7 @@ namespace IxnoRen {
             UpdateLampControlState();
         }
         
-        private void CreateGroup_Click(object sender, System.Windows.RoutedEventArgs e) {
+        private void CreateGroup_Click(object sender, RoutedEventArgs e) {
             string name = GroupNameTextBox.Text.Trim();
 
             if (string.IsNullOrWhiteSpace(name)) {
@@ -526,7 +522,7 @@ namespace IxnoRen {
             UpdateDemoWindow();
         }
         
-        private void RenameGroup_Click(object sender, System.Windows.RoutedEventArgs e) {
+        private void RenameGroup_Click(object sender, RoutedEventArgs e) {
             if (GroupComboBox.SelectedItem is not LampGroup group) {
                 return;
             }
@@ -577,7 +573,7 @@ namespace IxnoRen {
             UpdateLampControlState();
         }
         
-        private void AssignLampToGroup_Click(object sender, System.Windows.RoutedEventArgs e) {
+        private void AssignLampToGroup_Click(object sender, RoutedEventArgs e) {
             if (LampListBox.SelectedItem is not Lamp lamp || GroupComboBox.SelectedItem is not LampGroup group) {
                 return;
             }
@@ -613,7 +609,7 @@ namespace IxnoRen {
             UpdateLampControlState();
         }
         
-        private void RemoveLampFromGroup_Click(object sender, System.Windows.RoutedEventArgs e) {
+        private void RemoveLampFromGroup_Click(object sender, RoutedEventArgs e) {
             if (LampListBox.SelectedItem is not Lamp lamp) {
                 return;
             }
@@ -637,7 +633,7 @@ namespace IxnoRen {
             UpdateLampControlState();
         }
         
-        private void GroupComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) {
+        private void GroupComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e) {
             if (GroupComboBox.SelectedItem is LampGroup group) {
                 GroupNameTextBox.Text = group.Name;
             }
@@ -719,7 +715,7 @@ namespace IxnoRen {
             return result == MessageBoxResult.Yes;
         }
         
-        private void NewProfile_Click(object sender, System.Windows.RoutedEventArgs e) {
+        private void NewProfile_Click(object sender, RoutedEventArgs e) {
             CommitProfileEditsAndSort();
 
             if (!ConfirmDiscardUnsavedProfileChanges(
@@ -741,7 +737,7 @@ namespace IxnoRen {
             UpdateLampControlState();
         }
         
-        private void AddProfilePoint_Click(object sender, System.Windows.RoutedEventArgs e) {
+        private void AddProfilePoint_Click(object sender, RoutedEventArgs e) {
             CommitProfileEditsAndSort();
 
             if (_currentProfile == null) {
