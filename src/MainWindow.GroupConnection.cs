@@ -248,10 +248,10 @@ public partial class MainWindow
 
         // This limit is checked only after the scan check, so a group of 6 lamps that are all
         // found still ends up here.
-        if (groupAddresses.Count > 5)
+        if (groupAddresses.Count > MaxGroupLamps)
         {
             MessageBox.Show(
-                $"Eine Luximator-Gruppe kann derzeit maximal {5} Lampen gleichzeitig verbinden.",
+                $"Eine Luximator-Gruppe kann derzeit maximal {MaxGroupLamps} Lampen gleichzeitig verbinden.",
                 "Gruppe verbinden",
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
@@ -729,7 +729,7 @@ public partial class MainWindow
                 .Where(r => !string.IsNullOrWhiteSpace(r))
                 .Select(r => r.Trim())
                 .Distinct(StringComparer.OrdinalIgnoreCase)
-                .Take(2));
+                .Take(MaxRooms));
 
             _hierarchyState.GroupRooms.Clear();
             foreach (var (key, value) in loaded.GroupRooms ?? new Dictionary<string, string>())

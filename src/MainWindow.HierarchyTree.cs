@@ -129,7 +129,7 @@ public partial class MainWindow : Window
                 };
 
                 var groupItem = CreateHierarchyItem(
-                    $"Gruppe: {group.Name} ({lampCount}/{5})",
+                    $"Gruppe: {group.Name} ({lampCount}/{MaxGroupLamps})",
                     groupInfo,
                     "GROUP:" + group.Name,
                     defaultExpanded: true);
