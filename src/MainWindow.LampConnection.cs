@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using IxnoRen.Models;
 using IxnoRen.Protocol;
 using IxnoRen.Services;
 
@@ -56,7 +57,7 @@ END
         // unused.
         for (int i = 0; i < _lamps.Count && i < demoAliases.Length; i++)
         {
-            IxnoRen.Models.Lamp lamp = _lamps[i];
+            Lamp lamp = _lamps[i];
             lamp.Alias = demoAliases[i];
 
             // All demo dictionaries are keyed by the normalised address, the same key the lookups
@@ -65,7 +66,7 @@ END
             _demoBrightness[normalized] = 0;
             // Every demo lamp starts at 0 % in manual mode with profile 2 active, the same
             // fallback values used when a key is missing.
-            _demoProfiles[normalized] = new IxnoRen.Models.LampProfile { ProfileId = 2 };
+            _demoProfiles[normalized] = new LampProfile { ProfileId = 2 };
             _knownOperatingModes[normalized] = "Manuell";
             _knownBrightness[normalized] = 0;
             _knownActiveProfiles[normalized] = 2;
@@ -123,7 +124,7 @@ END
 
         List<DemoLampSnapshot> snapshots = [];
 
-        foreach (IxnoRen.Models.Lamp lamp in _lamps)
+        foreach (Lamp lamp in _lamps)
         {
             string normalized = NormalizeAddress(lamp.Address);
 
@@ -135,7 +136,7 @@ END
                 ? storedMode
                 : "Unbekannt";
 
-            int activeProfile = _demoProfiles.TryGetValue(normalized, out IxnoRen.Models.LampProfile? storedProfile)
+            int activeProfile = _demoProfiles.TryGetValue(normalized, out LampProfile? storedProfile)
                 ? storedProfile.ProfileId
                 : 2;
 
@@ -160,9 +161,9 @@ END
         _demoWindow.UpdateLamps(snapshots);
     }
 
-    private static IxnoRen.Models.LampProfile CreateDefaultDemoProfile(int profileId)
+    private static LampProfile CreateDefaultDemoProfile(int profileId)
     {
-        IxnoRen.Models.LampProfile profile = new()
+        LampProfile profile = new()
         {
             ProfileId = profileId
         };
@@ -180,7 +181,7 @@ END
         ];
 
         foreach ((string Time, int Brightness) point in points)
-            profile.Points.Add(new IxnoRen.Models.ProfilePoint
+            profile.Points.Add(new ProfilePoint
             {
                 TimeText = point.Time,
                 Brightness = point.Brightness
@@ -189,7 +190,7 @@ END
         return profile;
     }
 
-    private void ConnectDemoLamp(IxnoRen.Models.Lamp lamp)
+    private void ConnectDemoLamp(Lamp lamp)
     {
         _connectedLampAddress = lamp.Address;
         _connectedLampName = lamp.DisplayName;
@@ -593,7 +594,7 @@ END
             int brightness = _demoBrightness.TryGetValue(key, out int storedBrightness)
                 ? storedBrightness
                 : 0;
-            int activeProfile = _demoProfiles.TryGetValue(key, out IxnoRen.Models.LampProfile? profile)
+            int activeProfile = _demoProfiles.TryGetValue(key, out LampProfile? profile)
                 ? profile.ProfileId
                 : 2;
 
@@ -648,7 +649,7 @@ END
     {
         object? selectedObject = LampListBox.SelectedItem;
 
-        if (selectedObject is not IxnoRen.Models.Lamp lamp)
+        if (selectedObject is not Lamp lamp)
         {
             MessageBox.Show(
                 "Bitte zuerst eine Lampe auswählen.",
@@ -886,7 +887,7 @@ END
     /// automatisch mit einem erneuten Verbindungsversuch.
     /// </summary>
     private async Task<bool> ConnectLampWithRetryAsync(
-        IxnoRen.Models.Lamp lamp,
+        Lamp lamp,
         int maxAttempts)
     {
         var attempt = 1;
@@ -1018,10 +1019,10 @@ END
     /// echter Zeitplan vorhanden ist. Leere Profile dürfen niemals zu Automatik führen.
     /// </summary>
     private async Task<bool> EnsureSingleTimerProfileAvailableAsync(
-        IxnoRen.Models.Lamp lamp,
+        Lamp lamp,
         int profileId)
     {
-        IxnoRen.Models.LampProfile? visibleProfile = null;
+        LampProfile? visibleProfile = null;
 
         if (_demoMode)
         {
@@ -1029,7 +1030,7 @@ END
 
             // In demo mode only the stored profile with the matching id counts; a clone is
             // validated so the stored demo profile is not touched.
-            if (_demoProfiles.TryGetValue(demoAddress, out IxnoRen.Models.LampProfile? loadedProfile) &&
+            if (_demoProfiles.TryGetValue(demoAddress, out LampProfile? loadedProfile) &&
                 loadedProfile.ProfileId == profileId)
             {
                 visibleProfile = CloneProfile(loadedProfile);

@@ -5,11 +5,13 @@ using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Text.Json;
 using System.Management;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
+using System.Windows.Threading;
 using Microsoft.Win32;
 
 namespace IxnoRen
@@ -243,7 +245,7 @@ namespace IxnoRen
                 }
 
                 FlushPendingProfileSort(selectedPoint);
-            }), System.Windows.Threading.DispatcherPriority.Background);
+            }), DispatcherPriority.Background);
         }
 
         private void ProfileDataGrid_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
@@ -292,7 +294,7 @@ namespace IxnoRen
                 editedTextBox.Text = normalized;
                 editedPoint.TimeText = normalized;
                 _pendingProfileSortPoint = editedPoint;
-                Dispatcher.BeginInvoke(new Action(MarkProfileEdited), System.Windows.Threading.DispatcherPriority.Background);
+                Dispatcher.BeginInvoke(new Action(MarkProfileEdited), DispatcherPriority.Background);
                 return;
             }
 
@@ -311,7 +313,7 @@ namespace IxnoRen
                 {
                     FlushPendingProfileSort(editedPoint);
                 }
-            }), System.Windows.Threading.DispatcherPriority.Background);
+            }), DispatcherPriority.Background);
         }
 
         private void RefreshProfileGrid(ProfilePoint? selectedPoint = null)
@@ -459,7 +461,7 @@ namespace IxnoRen
                 var settingsFile = GetEnergySettingsFilePath();
                 if (File.Exists(settingsFile))
                 {
-                    var settings = System.Text.Json.JsonSerializer.Deserialize<EnergySettings>(
+                    var settings = JsonSerializer.Deserialize<EnergySettings>(
                         File.ReadAllText(settingsFile));
 
                     if (settings is not null)
@@ -537,9 +539,9 @@ namespace IxnoRen
 
                 File.WriteAllText(
                     GetEnergySettingsFilePath(),
-                    System.Text.Json.JsonSerializer.Serialize(
+                    JsonSerializer.Serialize(
                         settings,
-                        new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+                        new JsonSerializerOptions { WriteIndented = true }));
             }
             catch
             {
@@ -794,12 +796,12 @@ namespace IxnoRen
 
             try
             {
-                var options = new System.Text.Json.JsonSerializerOptions
+                var options = new JsonSerializerOptions
                 {
                     WriteIndented = true
                 };
 
-                var json = System.Text.Json.JsonSerializer.Serialize(profileFile, options);
+                var json = JsonSerializer.Serialize(profileFile, options);
                 File.WriteAllText(dialog.FileName, json);
 
                 // The dirty flag is cleared only after the file was written; a failed write leaves
@@ -843,12 +845,12 @@ namespace IxnoRen
             try
             {
                 var json = File.ReadAllText(dialog.FileName);
-                var options = new System.Text.Json.JsonSerializerOptions
+                var options = new JsonSerializerOptions
                 {
                     PropertyNameCaseInsensitive = true
                 };
 
-                var profileFile = System.Text.Json.JsonSerializer.Deserialize<SavedProfileFile>(json, options);
+                var profileFile = JsonSerializer.Deserialize<SavedProfileFile>(json, options);
                 if (profileFile is null)
                 {
                     throw new InvalidDataException("Die Datei enthält keinen gültigen IxnoRen-Zeitplan.");
