@@ -1,21 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Ports;
 using System.Linq;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Management;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Threading;
 using IxnoRen.Models;
-using IxnoRen.Services;
-using Microsoft.Win32;
 
 namespace IxnoRen;
 

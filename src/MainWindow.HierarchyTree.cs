@@ -1,14 +1,7 @@
-using Microsoft.Win32;
-using System.IO.Ports;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Management;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using IxnoRen.Models;
-using IxnoRen.Services;
-using System.Security.Cryptography;
 using System.Linq;
 
 namespace IxnoRen;

@@ -1,17 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.IO.Ports;
 using System.Linq;
-using System.Net.Http;
-using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
 using IxnoRen.Models;
 using IxnoRen.Protocol;
-using IxnoRen.Services;
 
 namespace IxnoRen;
 

@@ -1,22 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.IO.Ports;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Media;
-using System.Windows.Threading;
 using IxnoRen.Models;
 using IxnoRen.Protocol;
-using IxnoRen.Services;
-using SystemShare = System.IO.FileShare;
-using SysFileMode = System.IO.FileMode;
 
 namespace IxnoRen
 {
