@@ -306,7 +306,6 @@ public partial class MainWindow : Window
             IsExpanded = _expandedHierarchyKeys.Contains(key) || (_expandedHierarchyKeys.Count == 0 && defaultExpanded)
         };
 
-        item.SetValue(FrameworkElement.TagProperty, info);
         item.ToolTip = key;
 
         // These handlers keep the key set current between rebuilds. RememberExpandedHierarchyNodes
@@ -523,7 +522,7 @@ public partial class MainWindow : Window
 
             // Reselecting the lamp that is already connected on its own does nothing. If it is
             // only connected as part of a group, it is reconnected on its own.
-            if (string.IsNullOrWhiteSpace(_connectedLampAddress) == false &&
+            if (!string.IsNullOrWhiteSpace(_connectedLampAddress) &&
                 _multiConnectedLampAddresses.Count == 0 &&
                 string.Equals(NormalizeAddress(_connectedLampAddress), normalizedLampAddress, StringComparison.OrdinalIgnoreCase))
             {

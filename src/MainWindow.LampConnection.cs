@@ -332,7 +332,7 @@ END
         {
             string busyStatus = string.IsNullOrWhiteSpace(_busyMessage)
                 ? "Bitte warten ..."
-                : _busyMessage!;
+                : _busyMessage;
 
             StatusTextBlock.Text = busyStatus;
             return;
@@ -640,9 +640,7 @@ END
 
     private async void LampConnect_Click(object sender, RoutedEventArgs e)
     {
-        object? selectedObject = LampListBox.SelectedItem;
-
-        if (selectedObject is not Lamp lamp)
+        if (LampListBox.SelectedItem is not Lamp lamp)
         {
             MessageBox.Show(
                 "Bitte zuerst eine Lampe auswählen.",

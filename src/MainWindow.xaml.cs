@@ -134,7 +134,7 @@ namespace IxnoRen
         private void AboutMenuItem_Click(object sender, RoutedEventArgs e)
         {
             var dongleStatus = DongleStatusTextBlock?.Text?.Trim() ?? "Kein Dongle";
-            var firmwareText = string.IsNullOrWhiteSpace(_firmwareVersion) ? "nicht erkannt" : _firmwareVersion!;
+            var firmwareText = string.IsNullOrWhiteSpace(_firmwareVersion) ? "nicht erkannt" : _firmwareVersion;
             var aboutWindow = new AboutWindow("0.21", dongleStatus, firmwareText)
             {
                 Owner = this
