@@ -239,7 +239,7 @@ namespace IxnoRen {
             await ExecuteCommand(
                 $"BRIGHTNESS {brightness}",
                 $"Setze Helligkeit auf {brightness} % ...",
-                duration: 4000);
+                timeoutMilliseconds: 4000);
         }
         
         private void BrightnessSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {

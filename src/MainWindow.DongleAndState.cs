@@ -233,9 +233,9 @@ public partial class MainWindow : Window
     /// <summary>
     /// Sends a command with the busy display; failures are logged and shown, and give null.
     /// </summary>
-    private Task<string?> ExecuteCommand(string command, string progressMessage, int duration)
+    private Task<string?> ExecuteCommand(string command, string progressMessage, int timeoutMilliseconds)
     {
-        return ExecuteWithBusyAsync(command, progressMessage, () => SendCommandRawAsync(command, duration));
+        return ExecuteWithBusyAsync(command, progressMessage, () => SendCommandRawAsync(command, timeoutMilliseconds));
     }
 
     /// <summary>

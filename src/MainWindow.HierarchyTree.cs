@@ -30,7 +30,7 @@ public partial class MainWindow : Window
                 ? currentRoom
                 : string.Empty;
 
-            var lampId = string.Join(",", group.LampAddresses
+            var lampAddresses = string.Join(",", group.LampAddresses
                 .Select(NormalizeAddress)
                 .OrderBy(a => a, StringComparer.OrdinalIgnoreCase));
 
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
             // changing an address's spelling, does not count as a change. The room comes straight
             // from GroupRooms here, but the tree falls back to the first room for groups that have
             // no entry.
-            parts.Add($"G:{room}:{group.Name}:{lampId}:MASTER={masterAddress}");
+            parts.Add($"G:{room}:{group.Name}:{lampAddresses}:MASTER={masterAddress}");
         }
 
         foreach (var lamp in _lamps.OrderBy(l => NormalizeAddress(l.Address), StringComparer.OrdinalIgnoreCase))
@@ -449,7 +449,7 @@ public partial class MainWindow : Window
         // The key is saved on every selection, so a later rebuild reselects this node.
         _selectedHierarchyKey = selectedItem.ToolTip?.ToString();
 
-        SynchronizeLegacySelection(info);
+        SynchronizeLampAndGroupSelection(info);
         UpdateHierarchyDetails(info);
         UpdateLampControlState();
         UpdateOperatingModeDisplay();
@@ -630,7 +630,7 @@ public partial class MainWindow : Window
     /// Keeps the group combo box and lamp list in line with the tree selection. Setting
     /// SelectedItem here can raise their own change handlers.
     /// </summary>
-    private void SynchronizeLegacySelection(HierarchyNodeInfo info)
+    private void SynchronizeLampAndGroupSelection(HierarchyNodeInfo info)
     {
         switch (info.Kind)
         {

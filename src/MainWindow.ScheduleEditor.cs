@@ -659,10 +659,10 @@ namespace IxnoRen
 
                 if (normalized <= brightnessEnd)
                 {
-                    var segmentMinutes = brightnessEnd - brightnessStart;
+                    var segmentBrightness = brightnessEnd - brightnessStart;
                     // A zero-width calibration segment yields fraction 0, so the start wattage is
                     // used instead of dividing by zero.
-                    var fraction = segmentMinutes <= 0 ? 0.0 : (normalized - brightnessStart) / segmentMinutes;
+                    var fraction = segmentBrightness <= 0 ? 0.0 : (normalized - brightnessStart) / segmentBrightness;
                     var totalWatts = totalWattsStart + (totalWattsEnd - totalWattsStart) * fraction;
                     // The calibration wattage is divided by three to give the share of one lamp;
                     // brightness above the last calibration point falls through to the last entry.
@@ -670,7 +670,7 @@ namespace IxnoRen
                 }
             }
 
-            return PowerCalibration[^1].Item2 / 3.0;
+            return PowerCalibration[^1].TotalWatts / 3.0;
         }
 
         private static string FormatEnergy(double wattHours)
